@@ -36,9 +36,9 @@ namespace Torlalor.UpdateManager.PushApp
                 bool isPushStarted = false;
                 IntPtr handle = IntPtr.Zero;
                 string moduleToLoad = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "UpdateProcess.dll");
-                if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"\Com.Ghost.Process\UpdateProcess64.dll")))
+                if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Com.Ghost.Process", "UpdateProcess64.dll")))
                 {
-                    handle = DllImports.LoadLibrary(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"\Com.Ghost.Process\UpdateProcess64.dll"));
+                    handle = DllImports.LoadLibrary(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Com.Ghost.Process", "UpdateProcess64.dll"));
                 }
                 if (IntPtr.Zero != handle)
                 {
