@@ -195,7 +195,7 @@ namespace Torlalor.UpdateManager.PushApp
             Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
             foreach (var assembly in assemblies)
             {
-                string assemblyLocation = assembly.Location.ToLower().ToString();
+                string assemblyLocation = assembly.Location.ToLower();
                 if (File.Exists(moduleToLoad))
                 {
                     string moduleToLoadFileName = Path.GetFileName(moduleToLoad);
